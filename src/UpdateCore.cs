@@ -36,12 +36,12 @@ namespace LabScavsLauncher
             var e = json.Deserialize<Dictionary<string,string>>(envelope);
             // Only the one embedded key is accepted. The algorithm and key id are checked before
             // any signature work.
-            if(e["algorithm"]!="RSA-SHA256" || e["keyId"]!="e1f9d4395863e40b") throw new IOException("发布签名不受信任。");
+            if(e["algorithm"]!="RSA-SHA256" || e["keyId"]!=ReleaseKey.Id) throw new IOException("发布签名不受信任。");
             var payload=Convert.FromBase64String(e["payload"]); var signature=Convert.FromBase64String(e["signature"]);
             using(var rsa=new RSACryptoServiceProvider())
             {
                 rsa.PersistKeyInCsp=false;
-                rsa.ImportParameters(new RSAParameters{Modulus=Convert.FromBase64String("jsLP2kJXGp54v1BeCmXQ1+dE6Xu5kaH83PTq0xDTJPgJiXOXg/SgugcqKJAeJXXc2zUuRuI0F3oQlLGrHeK8rc8LHXOeM48LwXs6LEk6J5dVtJ9g81CQBTmZ1jHlVVna43WuN5qiaB0UtONz1B3k3f30OVbm/ZAdM4hSf9wivsHdbUoYUP+GphFvkRJ6hYQBZBNO/jJTcU91qdLln9aG/W4V9Q6l+23ftxSq2OSuW2Z4Z4TlVOvii+mJzbBZyTo5Y1A1PA0Wwa55gWk2RX2eUQhh7qB6eDrCL7ncplMADgH7OEzHfBdRpTRu/gsTxuzAmATi3FTwGjPQTMey3J1PuMQPufHD4b2QnTtnbxx2tDIKyVKS4akZAjU2rY/9wk75BCL3gTYMC7KWOlEoZ5GRdSBd63/JcpeJVSQWtWYL34WNvTfMir1AznxKSSboGplyyrQi765cJSbpia/ntl5D1hLJs6ijcCZyg/csGyf8zD8/65/t2N9/yWlTP/LUkPFT"),Exponent=Convert.FromBase64String("AQAB")});
+                rsa.ImportParameters(new RSAParameters{Modulus=Convert.FromBase64String(ReleaseKey.Modulus),Exponent=Convert.FromBase64String(ReleaseKey.Exponent)});
                 // The signature covers the raw payload bytes. Nothing is parsed until they verify.
                 if(!rsa.VerifyData(payload,CryptoConfig.MapNameToOID("SHA256"),signature)) throw new IOException("发布清单签名校验失败。");
             }
