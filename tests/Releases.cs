@@ -32,8 +32,9 @@ namespace LabScavsLauncher.Tests
             using (var zip = new ZipArchive(body, ZipArchiveMode.Create, true))
                 foreach (var f in files) using (var entry = zip.CreateEntry("game/" + f.Key).Open()) entry.Write(f.Value, 0, f.Value.Length);
             var route = "/downloads/releases/" + name + ".zip";
-            File.WriteAllBytes(Folder + route, body.ToArray());
-            return new Package { url = route, sha256 = Hash(body.ToArray()), root = "game/", size = body.Length };
+            var bytes = body.ToArray();
+            File.WriteAllBytes(Folder + route, bytes);
+            return new Package { url = route, sha256 = Hash(bytes), root = "game/", size = bytes.Length };
         }
 
         public static string Sign(Release release, string keyId = ReleaseKey.Id)
