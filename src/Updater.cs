@@ -25,7 +25,7 @@ var path=new Label{Text="游戏目录："+core.Root,Location=new Point(32,374),S
 /// Both the latest and the installed envelopes are verified before their versions are shown, so any
 /// failure, including a bad signature, lands in the retry branch.
 /// </summary>
-async Task Check(){update.Enabled=false;status.Text="正在检查可信发布版本…";try{envelope=await core.FetchManifest("/downloads/latest.json",CancellationToken.None);var v=UpdateCore.Verify(envelope);var installed=core.Current();version.Text="已安装："+(installed==null?"未安装":UpdateCore.Verify(installed.envelope).version)+"   ·   最新："+v.version;status.Text=v.notes;update.Text="安装 / 更新";play.Enabled=installed!=null;}catch(Exception){envelope=null;status.Text="无法获取发布版本，请检查网络后点击重试。";update.Text="重试检查";try{play.Enabled=core.Current()!=null;}catch{play.Enabled=false;}}update.Enabled=true;}
+async Task Check(){update.Enabled=false;status.Text="正在检查可信发布版本…";try{envelope=await core.FetchManifest(UpdateCore.Latest,CancellationToken.None);var v=UpdateCore.Verify(envelope);var installed=core.Current();version.Text="已安装："+(installed==null?"未安装":UpdateCore.Verify(installed.envelope).version)+"   ·   最新："+v.version;status.Text=v.notes;update.Text="安装 / 更新";play.Enabled=installed!=null;}catch(Exception){envelope=null;status.Text="无法获取发布版本，请检查网络后点击重试。";update.Text="重试检查";try{play.Enabled=core.Current()!=null;}catch{play.Enabled=false;}}update.Enabled=true;}
 /// <summary>
 /// Without a fetched manifest there is nothing to install, so the click reruns the check. Progress
 /// arrives on the worker thread and is posted to the UI thread with BeginInvoke.
