@@ -36,5 +36,5 @@ async Task Install(){if(envelope==null){await Check();return;}update.Enabled=fal
 /// because it may contain spaces.
 /// </summary>
 void Launch(){try{var installed=core.Current();var exe=core.GamePath(installed);var data=Path.Combine(core.Root,"UserData");Directory.CreateDirectory(data);Process.Start(new ProcessStartInfo(exe){UseShellExecute=false,WorkingDirectory=Path.GetDirectoryName(exe),Arguments="-labscavs-mode menu -labscavs-character-profile \""+Path.Combine(data,"character.json")+"\""});}catch{status.Text="游戏无法启动，请先安装完整包或重试更新。";}}}
-public static class Program{[STAThread]public static void Main(){System.Windows.Forms.Application.EnableVisualStyles();System.Windows.Forms.Application.SetCompatibleTextRenderingDefault(false);try{System.Windows.Forms.Application.Run(new LauncherForm());}catch{System.Windows.Forms.MessageBox.Show("启动器无法打开当前目录，请解压到可写文件夹后重试。","迷域浪客");}}}
+public static class Program{[STAThread]public static void Main(){Application.EnableVisualStyles();Application.SetCompatibleTextRenderingDefault(false);try{Application.Run(new LauncherForm());}catch{MessageBox.Show("启动器无法打开当前目录，请解压到可写文件夹后重试。","迷域浪客");}}}
 }
