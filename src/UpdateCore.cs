@@ -64,7 +64,7 @@ namespace LabScavsLauncher
         /// It also rejects segments ending in "." or space, which Windows would trim into another
         /// name. Any UserData segment is refused so a package never writes into saved data.
         /// </summary>
-        static void SafeRelative(string path){ if(string.IsNullOrEmpty(path)||path.Contains("\\")||Path.IsPathRooted(path)||path.IndexOfAny(new[]{':'})>=0||path.Split('/').Any(s=>s=="."||s==".."||s==""||s.EndsWith(".")||s.EndsWith(" ")) || path.Split('/').Any(s=>string.Equals(s,"UserData",StringComparison.OrdinalIgnoreCase))) throw new IOException("发布路径无效或包含个人存档。"); }
+        static void SafeRelative(string path){ if(string.IsNullOrEmpty(path)||path.Contains("\\")||Path.IsPathRooted(path)||path.Contains(":")||path.Split('/').Any(s=>s=="."||s==".."||s==""||s.EndsWith(".")||s.EndsWith(" ")) || path.Split('/').Any(s=>string.Equals(s,"UserData",StringComparison.OrdinalIgnoreCase))) throw new IOException("发布路径无效或包含个人存档。"); }
         static Uri DownloadUri(string route)
         {
             if(string.IsNullOrEmpty(route)||!route.StartsWith("/downloads/releases/",StringComparison.Ordinal)||route.StartsWith("//")||route.Contains("\\")) throw new IOException("下载地址无效。");
