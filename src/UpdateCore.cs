@@ -163,7 +163,7 @@ namespace LabScavsLauncher
                 var installed=new Installed{folder=name,envelope=envelope}; Directory.Move(stage,Path.Combine(versions,name));
                 // The record is written to a temp file and swapped in with File.Replace, keeping
                 // the previous one as .bak.
-                var latest=Path.Combine(Root,"current.json"); var pending=latest+".tmp"; File.WriteAllText(pending,json.Serialize(installed),new UTF8Encoding(false)); cancel.ThrowIfCancellationRequested(); if(File.Exists(latest))File.Replace(pending,latest,latest+".bak"); else File.Move(pending,latest); progress(100,"安装完成 · "+target.version); return installed;
+                var record=Path.Combine(Root,"current.json"); var pending=record+".tmp"; File.WriteAllText(pending,json.Serialize(installed),new UTF8Encoding(false)); cancel.ThrowIfCancellationRequested(); if(File.Exists(record))File.Replace(pending,record,record+".bak"); else File.Move(pending,record); progress(100,"安装完成 · "+target.version); return installed;
             }catch{ progress(0,"安装未完成，上一版本与个人存档保留；可重试。"); throw; }
         }
     }
